@@ -1,0 +1,38 @@
+using System.Collections;
+using System.Runtime.InteropServices;
+using Galvaza.Shared.Environment.Models;
+
+namespace Galvaza.Shared.Environment;
+
+/// <summary>
+/// Reads facts about the machine the process runs on.
+/// </summary>
+public static class EnvironmentHelper
+{
+    public static SystemInfo SystemInfo => new(
+        System.Environment.MachineName,
+        RuntimeInformation.OSDescription,
+        RuntimeInformation.OSArchitecture.ToString(),
+        System.Environment.ProcessorCount);
+
+    /// <summary>The memory available to the process and how much of it is in use, as the runtime sees it.</summary>
+    public static MemoryInfo MemoryInfo
+    {
+        get
+        {
+            GCMemoryInfo gc = GC.GetGCMemoryInfo();
+            int load = gc.TotalAvailableMemoryBytes > 0 ? (int)(gc.MemoryLoadBytes * 100 / gc.TotalAvailableMemoryBytes) : 0;
+            return new MemoryInfo(gc.TotalAvailableMemoryBytes, load);
+        }
+    }
+
+    /// <summary>The ready drives with a size, such as mounted file systems.</summary>
+    public static IReadOnlyList<DriveStorageInfo> DriveInfo => System.IO.DriveInfo.GetDrives()
+        .Where(d => d.IsReady && d.TotalSize > 0)
+        .Select(d => new DriveStorageInfo(d.Name, d.DriveFormat, d.TotalSize, d.AvailableFreeSpace))
+        .ToList();
+
+    public static Dictionary<string, string?> GetVariables() => System.Environment.GetEnvironmentVariables()
+        .Cast<DictionaryEntry>()
+        .ToDictionary(e => (string)e.Key, e => e.Value as string);
+}

@@ -1,0 +1,7 @@
+namespace Galvaza.Shared.Environment.Models;
+
+public sealed record SystemInfo(string MachineName, string OSDescription, string OSArchitecture, int ProcessorCount);
+
+public sealed record MemoryInfo(long TotalAvailableMemoryBytes, int MemoryLoadPercentage);
+
+public sealed record DriveStorageInfo(string Name, string DriveFormat, long TotalSizeBytes, long AvailableFreeSpaceBytes);

@@ -1,0 +1,1 @@
+namespace Galvaza.Shared.AI.Json { }
