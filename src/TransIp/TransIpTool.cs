@@ -124,7 +124,7 @@ public sealed class TransIpTool : IAiTool
 		if (arguments.TryGetValue("token", out object? tObj) && tObj != null && !string.IsNullOrWhiteSpace(tObj.ToString()))
 			return tObj.ToString()!.Trim();
 
-		string? envToken = Environment.GetEnvironmentVariable("TRANSIP_TOKEN") ?? Environment.GetEnvironmentVariable("TRANSIP_JWT");
+		string? envToken = System.Environment.GetEnvironmentVariable("TRANSIP_TOKEN") ?? System.Environment.GetEnvironmentVariable("TRANSIP_JWT");
 		if (!string.IsNullOrWhiteSpace(envToken)) return envToken.Trim();
 
 		if (_userCallbackHandler != null)

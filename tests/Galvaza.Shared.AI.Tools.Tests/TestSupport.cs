@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
 using Galvaza.Shared.AI.Tools;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,6 +25,14 @@ internal static class TestSupport
     }
 
     public static JsonNode Node(string text) => JsonNode.Parse(text)!;
+
+    /// <summary>Starts the stand-in app of stubs/ on a free port of 127.0.0.1 and returns it with its address.</summary>
+    public static async Task<(WebApplication App, string Url)> StartStandInsAsync()
+    {
+        var app = Galvaza.StandIns.StandInApp.Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await app.StartAsync();
+        return (app, app.Urls.First());
+    }
 }
 
 /// <summary>Stands for the consumer's handler: answers every question from a queue and records what was asked.</summary>
