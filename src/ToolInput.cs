@@ -12,7 +12,7 @@ internal static class ToolInput
         return obj.ToString()!.Trim();
     }
 
-    /// <summary>Asks the user through the handler; no handler, a cancelled question or a blank answer give an empty string.</summary>
+    /// <summary>Asks the user through the handler for a selected choice or a typed answer; no handler or a cancelled question give an empty string.</summary>
     public static async Task<string> PromptAsync(this IUserCallbackHandler? handler, string header, string question, CancellationToken cancellationToken, params string[] choices)
     {
         if (handler == null)
@@ -27,6 +27,6 @@ internal static class ToolInput
         }, cancellationToken);
         if (result.WasCancelled)
             return string.Empty;
-        return (string.IsNullOrWhiteSpace(result.Response) ? result.SelectedChoices.FirstOrDefault() : result.Response)?.Trim() ?? string.Empty;
+        return (result.SelectedChoices.FirstOrDefault() ?? result.Response)?.Trim() ?? string.Empty;
     }
 }
