@@ -10,7 +10,7 @@ public sealed class GalvazaAiToolsSettings
 {
 	private static string DefaultPath => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Galvaza", "ai-tools-settings.json");
 
-	private string _path = DefaultPath;
+	private string _path = string.Empty;
 
 	public Dictionary<string, ToolConnectionProfile> Connections { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
