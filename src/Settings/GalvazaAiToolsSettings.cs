@@ -8,7 +8,7 @@ namespace Galvaza.Shared.AI.Tools.Settings;
 /// </summary>
 public sealed class GalvazaAiToolsSettings
 {
-	private static string DefaultPath => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Galvaza", "ai-tools-settings.json");
+	private static string DefaultPath => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create), "Galvaza", "ai-tools-settings.json");
 
 	private string _path = string.Empty;
 

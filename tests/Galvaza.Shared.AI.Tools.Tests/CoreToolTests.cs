@@ -156,6 +156,8 @@ public class CoreToolTests
         var info = Node(await tool.Run("""{"action":"system_info"}"""));
         Assert.Equal(System.Environment.ProcessorCount, info["Cores"]!.GetValue<int>());
         Assert.NotEmpty(info["Drives"]!.AsArray());
+        Assert.True(info["Ram"]!["UsedPercent"]!.GetValue<int>() > 0);
+        Assert.InRange(info["Ram"]!["FreeMB"]!.GetValue<long>(), 1, GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024) - 1);
         Assert.Equal($"PATH={System.Environment.GetEnvironmentVariable("PATH")}", await tool.Run("""{"action":"get_variable","variableName":"PATH"}"""));
         Assert.Contains("\"PATH\"", await tool.Run("""{"action":"list_variables"}"""));
         Assert.Equal(Path.GetTempPath(), Node(await tool.Run("""{"action":"special_folders"}"""))["Temp"]!.GetValue<string>());

@@ -15,14 +15,15 @@ public static class EnvironmentHelper
         RuntimeInformation.OSArchitecture.ToString(),
         System.Environment.ProcessorCount);
 
-    /// <summary>The memory available to the process and how much of it is in use, as the runtime sees it.</summary>
+    /// <summary>The machine's memory still free and the share of it in use, read by the runtime (on every OS) at a collection made for this call.</summary>
     public static MemoryInfo MemoryInfo
     {
         get
         {
+            GC.Collect(0);
             GCMemoryInfo gc = GC.GetGCMemoryInfo();
-            int load = gc.TotalAvailableMemoryBytes > 0 ? (int)(gc.MemoryLoadBytes * 100 / gc.TotalAvailableMemoryBytes) : 0;
-            return new MemoryInfo(gc.TotalAvailableMemoryBytes, load);
+            int load = gc.TotalAvailableMemoryBytes > 0 ? (int)Math.Round(gc.MemoryLoadBytes * 100.0 / gc.TotalAvailableMemoryBytes) : 0;
+            return new MemoryInfo(gc.TotalAvailableMemoryBytes - gc.MemoryLoadBytes, load);
         }
     }
 
