@@ -13,8 +13,8 @@ public sealed class CardsTool : IAiTool
 {
     /// <summary>
     /// Decks live for the whole process and are shared by every caller. The keys ignore case, so
-    /// 'Main' and 'main' name the same deck. Dictionary is not thread-safe, so concurrent calls can
-    /// race on it.
+    /// 'Main' and 'main' name the same deck. Each call holds a lock on it, so concurrent calls take
+    /// turns on the dictionary and its decks.
     /// </summary>
     private static readonly Dictionary<string, CardPile> ActiveDecks = new(StringComparer.OrdinalIgnoreCase);
 
@@ -75,6 +75,7 @@ public sealed class CardsTool : IAiTool
 
         try
         {
+            lock (ActiveDecks)
             switch (action)
             {
                 case "create_deck":
@@ -131,11 +132,10 @@ public sealed class CardsTool : IAiTool
                     var cards = GetCardList(arguments);
 
                     // 2. If empty, try drawing from active deck
-                    if (cards.Count == 0 && ActiveDecks.TryGetValue(deckId, out var deck))
+                    if (cards.Count == 0 && ActiveDecks.TryGetValue(deckId, out var deck) && deck.Count >= 5)
                     {
                         // This takes exactly 5 cards from the stored deck, and they stay removed.
-                        // With fewer than 5 left, the check below fails, but the cards that were
-                        // drawn are still gone from the deck.
+                        // With fewer than 5 left, none are drawn and the check below fails.
                         for (int i = 0; i < 5; i++)
                         {
                             if (deck.TryDraw(out Card card)) cards.Add(card);

@@ -249,6 +249,7 @@ public sealed class NetworkWebTool : IAiTool
         int slashIndex = host.IndexOf('/');
         if (slashIndex >= 0) host = host.Substring(0, slashIndex);
         int colonIndex = host.IndexOf(':');
+        if (colonIndex >= 0 && IPAddress.TryParse(host, out var ipv6)) return ipv6.ToString();
         if (colonIndex >= 0) host = host.Substring(0, colonIndex);
         return host.Trim();
     }
