@@ -51,7 +51,7 @@ namespace Galvaza.Shared.AI.Tools.Environment
                         IReadOnlyList<DriveStorageInfo> drives = EnvironmentHelper.DriveInfo;
                         return Task.FromResult(JSonHelper.SaveAsJson(new
                         {
-                            OS = System.Environment.OSVersion.VersionString,
+                            OS = sys.OSVersion,
                             Description = sys.OSDescription,
                             Architecture = sys.OSArchitecture,
                             Cores = sys.ProcessorCount,

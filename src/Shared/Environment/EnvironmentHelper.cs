@@ -10,7 +10,7 @@ namespace Galvaza.Shared.Environment;
 public static class EnvironmentHelper
 {
     public static SystemInfo SystemInfo => new(
-        System.Environment.MachineName,
+        System.Environment.OSVersion.VersionString,
         RuntimeInformation.OSDescription,
         RuntimeInformation.OSArchitecture.ToString(),
         System.Environment.ProcessorCount);

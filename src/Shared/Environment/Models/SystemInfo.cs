@@ -1,6 +1,6 @@
 namespace Galvaza.Shared.Environment.Models;
 
-public sealed record SystemInfo(string MachineName, string OSDescription, string OSArchitecture, int ProcessorCount);
+public sealed record SystemInfo(string OSVersion, string OSDescription, string OSArchitecture, int ProcessorCount);
 
 public sealed record MemoryInfo(long TotalAvailableMemoryBytes, int MemoryLoadPercentage);
 
