@@ -35,16 +35,10 @@ public sealed class GenericUtilityTool : IAiTool
             switch (action)
             {
                 case "base64_encode":
-                {
-                    var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-                    return Task.FromResult(encoded);
-                }
+                    return Task.FromResult(Convert.ToBase64String(Encoding.UTF8.GetBytes(text)));
 
                 case "base64_decode":
-                {
-                    var bytes = Convert.FromBase64String(text);
-                    return Task.FromResult(Encoding.UTF8.GetString(bytes));
-                }
+                    return Task.FromResult(Encoding.UTF8.GetString(Convert.FromBase64String(text)));
 
                 case "url_encode":
                     return Task.FromResult(Uri.EscapeDataString(text));
@@ -53,10 +47,7 @@ public sealed class GenericUtilityTool : IAiTool
                     return Task.FromResult(Uri.UnescapeDataString(text));
 
                 case "strip_html":
-                {
-                    var stripped = Regex.Replace(text, @"<.*?>", string.Empty);
-                    return Task.FromResult(stripped);
-                }
+                    return Task.FromResult(Regex.Replace(text, @"<.*?>", string.Empty));
 
                 case "stats":
                 default:

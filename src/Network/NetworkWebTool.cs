@@ -118,8 +118,7 @@ public sealed class NetworkWebTool : IAiTool
 
                 case "public_ip":
                 {
-                    var response = await SharedHttpClient.GetStringAsync("http://ip-api.com/json/", cancellationToken);
-                    return response;
+                    return await SharedHttpClient.GetStringAsync("http://ip-api.com/json/", cancellationToken);
                 }
 
                 case "http_get":
